@@ -12,6 +12,10 @@ using System.Text;
 using System.Web.Script.Serialization;
 
 namespace HotPLauncher {
+    /* One piece of a ManifestFile; no line of the library reads a member of it. */
+    public sealed class ChunkInfo {
+    }
+
     public sealed class ManifestFile {
         public string Path;
         public long Size;
